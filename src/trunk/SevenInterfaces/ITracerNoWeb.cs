@@ -1,0 +1,7 @@
+namespace SevenInterfaces
+{
+    public interface ITracerNoWeb
+    {
+        void Trazar(string pMensaje);
+    }
+}
