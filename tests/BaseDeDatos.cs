@@ -71,6 +71,14 @@ namespace Psig6Interop.Tests
             return (idEmpresa, idRol, idUsuario);
         }
 
+        public long CrearEntidad(string pNombre, string pPrograma, params string[] pAcciones)
+        {
+            long idEntidad = this.Escalar("INSERT INTO \"Entidad\" (\"Nombre\", \"Programa\") VALUES ('" + pNombre + "', " + (pPrograma == null ? "NULL" : "'" + pPrograma + "'") + ") RETURNING \"IdEntidad\"");
+            foreach (string unaAccion in pAcciones)
+                this.Ejecutar("INSERT INTO \"AccionEntidad\" (\"IdEntidad\", \"Accion\") VALUES (" + idEntidad + ", '" + unaAccion + "')");
+            return idEntidad;
+        }
+
         public ManejadorPermisos NuevoManejador()
         {
             return new ManejadorPermisos(this.ConnectionString, LockMotor, Tracer, "TERM1", 1);
