@@ -11,7 +11,7 @@ namespace SevenAuthComponente
     {
         #region Constructores
 
-        public ComponenteEntidad(string pConnectionString) : base(pConnectionString, null, null)
+        public ComponenteEntidad(string pConnectionString) : base(pConnectionString)
         {
         }
 
@@ -31,7 +31,7 @@ namespace SevenAuthComponente
     {
         #region Constructores
 
-        public ComponenteAccionEntidad(string pConnectionString) : base(pConnectionString, null, null)
+        public ComponenteAccionEntidad(string pConnectionString) : base(pConnectionString)
         {
         }
 
@@ -60,11 +60,11 @@ namespace SevenAuthComponente
 
         #region Constructores
 
-        public ComponenteAccionEntidadRolEmpresa(string pConnectionString) : base(pConnectionString, null, null)
+        public ComponenteAccionEntidadRolEmpresa(string pConnectionString) : base(pConnectionString)
         {
         }
 
-        public ComponenteAccionEntidadRolEmpresa(string pConnectionString, string pFullClassNameLockMotor, bool pNoWeb) : base(pConnectionString, pFullClassNameLockMotor, null)
+        public ComponenteAccionEntidadRolEmpresa(string pConnectionString, string pFullClassNameLockMotor, bool pNoWeb) : base(pConnectionString)
         {
         }
 

@@ -18,9 +18,6 @@ namespace SevenAuthComponente
         #region Atributos
 
         protected SevenContexto mContexto;
-        protected string mConnectionString;
-        protected string mFullClassNameLockMotor;
-        protected string mTracerFullClassName;
 
         public INotificacionEntidad Notificacion { get; set; }
 
@@ -28,11 +25,8 @@ namespace SevenAuthComponente
 
         #region Constructores
 
-        protected ComponenteBase(string pConnectionString, string pFullClassNameLockMotor, string pTracerFullClassName)
+        protected ComponenteBase(string pConnectionString)
         {
-            this.mConnectionString = pConnectionString;
-            this.mFullClassNameLockMotor = pFullClassNameLockMotor;
-            this.mTracerFullClassName = pTracerFullClassName;
             this.mContexto = SevenContexto.Crear(pConnectionString);
         }
 

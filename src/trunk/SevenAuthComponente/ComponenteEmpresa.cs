@@ -9,11 +9,11 @@ namespace SevenAuthComponente
     {
         #region Constructores
 
-        public ComponenteEmpresa(string pConnectionString) : base(pConnectionString, null, null)
+        public ComponenteEmpresa(string pConnectionString) : base(pConnectionString)
         {
         }
 
-        public ComponenteEmpresa(string pConnectionString, string pTracerFullClassName, string pFullClassNameLockMotor) : base(pConnectionString, pFullClassNameLockMotor, pTracerFullClassName)
+        public ComponenteEmpresa(string pConnectionString, string pTracerFullClassName, string pFullClassNameLockMotor) : base(pConnectionString)
         {
         }
 
@@ -38,7 +38,7 @@ namespace SevenAuthComponente
     {
         #region Constructores
 
-        public ComponenteRolEmpresa(string pConnectionString) : base(pConnectionString, null, null)
+        public ComponenteRolEmpresa(string pConnectionString) : base(pConnectionString)
         {
         }
 
@@ -67,7 +67,7 @@ namespace SevenAuthComponente
 
         #region Constructores
 
-        public ComponenteSesion(string pConnectionString, string pFullClassNameLockMotor, long? pIdEmpresa, bool pNoWeb) : base(pConnectionString, pFullClassNameLockMotor, null)
+        public ComponenteSesion(string pConnectionString, string pFullClassNameLockMotor, long? pIdEmpresa, bool pNoWeb) : base(pConnectionString)
         {
             this.mIdEmpresa = pIdEmpresa;
         }

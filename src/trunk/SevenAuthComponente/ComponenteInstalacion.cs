@@ -11,7 +11,7 @@ namespace SevenAuthComponente
     {
         #region Constructores
 
-        public ComponenteInstalacion(string pConnectionString, string pTracerFullClassName, string pFullClassNameLockMotor) : base(pConnectionString, pFullClassNameLockMotor, pTracerFullClassName)
+        public ComponenteInstalacion(string pConnectionString, string pTracerFullClassName, string pFullClassNameLockMotor) : base(pConnectionString)
         {
         }
 
@@ -31,7 +31,7 @@ namespace SevenAuthComponente
     {
         #region Constructores
 
-        public ComponenteParametroGlobal(string pConnectionString, string pTracerFullClassName, string pFullClassNameLockMotor) : base(pConnectionString, pFullClassNameLockMotor, pTracerFullClassName)
+        public ComponenteParametroGlobal(string pConnectionString, string pTracerFullClassName, string pFullClassNameLockMotor) : base(pConnectionString)
         {
         }
 
@@ -42,7 +42,7 @@ namespace SevenAuthComponente
     {
         #region Constructores
 
-        public ComponenteParametroGlobalEmpresaUsuario(string pConnectionString, string pTracerFullClassName, string pFullClassNameLockMotor) : base(pConnectionString, pFullClassNameLockMotor, pTracerFullClassName)
+        public ComponenteParametroGlobalEmpresaUsuario(string pConnectionString, string pTracerFullClassName, string pFullClassNameLockMotor) : base(pConnectionString)
         {
         }
 
@@ -62,7 +62,7 @@ namespace SevenAuthComponente
     {
         #region Constructores
 
-        public ComponenteActualizador(string pConnectionString, string pTracerFullClassName, string pFullClassNameLockMotor, bool pNoWeb) : base(pConnectionString, pFullClassNameLockMotor, pTracerFullClassName)
+        public ComponenteActualizador(string pConnectionString, string pTracerFullClassName, string pFullClassNameLockMotor, bool pNoWeb) : base(pConnectionString)
         {
         }
 
@@ -97,7 +97,7 @@ namespace SevenAuthComponente
     {
         #region Constructores
 
-        public ComponenteMensajeGeneradoPsig(string pConnectionString, string pFullClassNameLockMotor) : base(pConnectionString, pFullClassNameLockMotor, null)
+        public ComponenteMensajeGeneradoPsig(string pConnectionString, string pFullClassNameLockMotor) : base(pConnectionString)
         {
         }
 

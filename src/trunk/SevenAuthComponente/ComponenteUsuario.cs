@@ -24,11 +24,11 @@ namespace SevenAuthComponente
 
         #region Constructores
 
-        public ComponenteUsuario(string pConnectionString) : base(pConnectionString, null, null)
+        public ComponenteUsuario(string pConnectionString) : base(pConnectionString)
         {
         }
 
-        public ComponenteUsuario(string pConnectionString, string pFullClassNameLockMotor, bool pNoWeb) : base(pConnectionString, pFullClassNameLockMotor, null)
+        public ComponenteUsuario(string pConnectionString, string pFullClassNameLockMotor, bool pNoWeb) : base(pConnectionString)
         {
         }
 
