@@ -3,8 +3,8 @@
 using PsigInterfaces;
 using SevenAuthComponente;
 using SevenDatos;
-using System.Collections.Generic;
 using System.Linq;
+using UtilesGenerales;
 
 namespace UtilAmbienteDeEjecucion
 {
@@ -12,16 +12,16 @@ namespace UtilAmbienteDeEjecucion
     {
         public AmbienteDeEjecucion GetAmbienteDeEjecucion(string pConnectionStringSistema, string pFullClassNameLockMotor, long pIdSesion, long pIdUsuario, Empresa pEmpresa, string pAplicacion, string pClase, object pContexto, int pNivelLogBD, bool pNoWeb, bool pAuditar, string pPrograma, string pModulo, string pIp)
         {
-            Dictionary<string, string> atributos;
+            string atributos;
             using (ComponenteUsuario unComponenteUsuario = new ComponenteUsuario(pConnectionStringSistema))
             {
-                atributos = unComponenteUsuario.AtributosEmpresa(pEmpresa.IdEmpresa).ToDictionary(a => a.Item1, a => a.Item2);
+                atributos = string.Join(";", unComponenteUsuario.AtributosEmpresa(pEmpresa.IdEmpresa).Select(a => a.Item1 + "=" + a.Item2));
             }
             AmbienteDeEjecucion unAmbiente = new AmbienteDeEjecucion();
             unAmbiente.IdEmpresa = pEmpresa.IdEmpresa;
             unAmbiente.IdUsuario = pIdUsuario;
             unAmbiente.IdSesion = pIdSesion;
-            unAmbiente.ConnectionStringEmpresa = "Host=" + atributos["Servidor"] + ";Port=" + atributos["Puerto"] + ";Database=" + atributos["BaseDeDatos"] + ";Username=" + atributos["Usuario"] + ";Password=" + atributos["Clave"];
+            unAmbiente.ConnectionStringEmpresa = UtilesGral.DesencriptarConnectionString(false, string.Empty, string.Empty, true, "TipoMotor=POSTGRES;" + atributos).ConnectionStringDesencriptado;
             return unAmbiente;
         }
     }

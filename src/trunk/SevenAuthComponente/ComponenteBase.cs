@@ -5,6 +5,7 @@ using SevenDatos;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using UtilesGenerales;
 using UtilesGenerales.Excepciones;
 using UtilesLogEntidad;
 
@@ -50,6 +51,20 @@ namespace SevenAuthComponente
         {
             if (this.Guardar(pEntidad, EntityState.Deleted, pListaErrores, pDescripcion) && this.Notificacion != null)
                 this.Notificacion.AfterDelete(this.ArmarModificacion(pEntidad), null, pEntidad, true);
+        }
+
+        /// <summary>
+        /// Da de alta o modifica la entidad y lanza si no se pudo guardar.
+        /// </summary>
+        public void Guardar(object pEntidad, bool pAlta, string pDescripcion)
+        {
+            List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
+            if (pAlta)
+                this.Insert(pEntidad, ListaErrores, pDescripcion);
+            else
+                this.Update(pEntidad, ListaErrores, pDescripcion);
+            if (UtilesGral.ExistenErroresDeValidacion(ListaErrores))
+                throw new InvalidOperationException(UtilesGral.GetMensajeValidacion(ListaErrores), ListaErrores[0].Item2);
         }
 
         public void Detach(object pEntidad)

@@ -93,10 +93,7 @@ namespace SevenAuthComponente
             unaSesion.Terminal = pIp;
             unaSesion.Programa = "Actualizador";
             unaSesion.FechaInicio = System.DateTime.Now;
-            List<System.Tuple<string, System.Exception>> ListaErrores = new List<System.Tuple<string, System.Exception>>();
-            this.Insert(unaSesion, ListaErrores, "Sesión del actualizador");
-            if (ListaErrores.Count > 0)
-                throw ListaErrores[0].Item2;
+            this.Guardar(unaSesion, true, "Sesión del actualizador");
             return unaSesion.IdSesion;
         }
 

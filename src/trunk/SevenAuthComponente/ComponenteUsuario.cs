@@ -357,17 +357,6 @@ namespace SevenAuthComponente
             return this.UsuarioGetEmpresaUsuarioPrincipal(pIdUsuario) ?? this.mContexto.EmpresaUsuario.Include(eu => eu.RolEmpresa).OrderBy(eu => eu.IdEmpresa).FirstOrDefault(eu => eu.IdUsuario == pIdUsuario);
         }
 
-        private void Guardar(object pEntidad, bool pAlta, string pDescripcion)
-        {
-            List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
-            if (pAlta)
-                this.Insert(pEntidad, ListaErrores, pDescripcion);
-            else
-                this.Update(pEntidad, ListaErrores, pDescripcion);
-            if (ListaErrores.Count > 0)
-                throw new InvalidOperationException(UtilesGral.GetMensajeValidacion(ListaErrores), ListaErrores[0].Item2);
-        }
-
         #endregion Empresas
     }
 }

@@ -50,13 +50,13 @@ namespace SevenAuthComponente
             unaInstalacion.Clave = unParsys.GetAttribute("Clave");
             unaInstalacion.Descripcion = unParsys.GetAttribute("Descripcion");
             unaInstalacion.Version = unParsys.GetAttribute("Version");
-            Guardar(pComponenteInstalacion.Insert, unaInstalacion, "Agregar Instalación");
+            pComponenteInstalacion.Guardar(unaInstalacion, true, "Agregar Instalación");
             Empresa unaEmpresaGenerica = new Empresa();
             unaEmpresaGenerica.Descripcion = unParsys.GetAttribute("EmpresaGenerica");
             unaEmpresaGenerica.IdInstalacion = unaInstalacion.IdInstalacion;
-            Guardar(pComponenteInstalacion.Insert, unaEmpresaGenerica, "Agregar Empresa Genérica");
+            pComponenteInstalacion.Guardar(unaEmpresaGenerica, true, "Agregar Empresa Genérica");
             unaInstalacion.IdEmpresaGenerica = unaEmpresaGenerica.IdEmpresa;
-            Guardar(pComponenteInstalacion.Update, unaInstalacion, "Modificar Instalación");
+            pComponenteInstalacion.Guardar(unaInstalacion, false, "Modificar Instalación");
             this.AplicarEntradas(unParsys, unaInstalacion, pComponenteInstalacion, pComponenteParametroGlobalEmpresaUsuario, pComponenteParametroGlobal);
         }
 
@@ -70,7 +70,7 @@ namespace SevenAuthComponente
             }
             unaInstalacion.Descripcion = unParsys.GetAttribute("Descripcion");
             unaInstalacion.Version = unParsys.GetAttribute("Version");
-            Guardar(pComponenteInstalacion.Update, unaInstalacion, "Modificar Instalación");
+            pComponenteInstalacion.Guardar(unaInstalacion, false, "Modificar Instalación");
             this.AplicarEntradas(unParsys, unaInstalacion, pComponenteInstalacion, pComponenteParametroGlobalEmpresaUsuario, pComponenteParametroGlobal);
         }
 
@@ -120,18 +120,18 @@ namespace SevenAuthComponente
                     if (unParametro == null)
                     {
                         unParametro = new ParametroGlobal() { IdInstalacion = pInstalacion.IdInstalacion, Nombre = nombre };
-                        Guardar(pComponenteParametroGlobal.Insert, unParametro, "Agregar Parámetro Global");
+                        pComponenteParametroGlobal.Guardar(unParametro, true, "Agregar Parámetro Global");
                     }
                     ParametroGlobalEmpresaUsuario unValor = unContexto.ParametroGlobalEmpresaUsuario.AsNoTracking().FirstOrDefault(p => p.IdParametroGlobal == unParametro.IdParametroGlobal && p.IdEmpresa == idEmpresaGenerica);
                     if (unValor == null)
                     {
                         unValor = new ParametroGlobalEmpresaUsuario() { IdParametroGlobal = unParametro.IdParametroGlobal, IdEmpresa = idEmpresaGenerica, Valor = unNodo.GetAttribute("Valor") };
-                        Guardar(pComponenteParametroGlobalEmpresaUsuario.Insert, unValor, "Agregar valor del Parámetro Global");
+                        pComponenteParametroGlobalEmpresaUsuario.Guardar(unValor, true, "Agregar valor del Parámetro Global");
                     }
                     else if (unValor.Valor != unNodo.GetAttribute("Valor"))
                     {
                         unValor.Valor = unNodo.GetAttribute("Valor");
-                        Guardar(pComponenteParametroGlobalEmpresaUsuario.Update, unValor, "Modificar valor del Parámetro Global");
+                        pComponenteParametroGlobalEmpresaUsuario.Guardar(unValor, false, "Modificar valor del Parámetro Global");
                     }
                 }
                 foreach (XmlElement unNodo in pParsys.GetElementsByTagName("Modulo"))
@@ -140,12 +140,12 @@ namespace SevenAuthComponente
                     Modulo unModulo = unContexto.Modulo.AsNoTracking().FirstOrDefault(m => m.IdInstalacion == pInstalacion.IdInstalacion && m.Clave == clave);
                     if (unModulo == null)
                     {
-                        Guardar(pComponenteInstalacion.Insert, new Modulo() { IdInstalacion = pInstalacion.IdInstalacion, Clave = clave, Valor = unNodo.GetAttribute("Valor") }, "Agregar Módulo");
+                        pComponenteInstalacion.Guardar(new Modulo() { IdInstalacion = pInstalacion.IdInstalacion, Clave = clave, Valor = unNodo.GetAttribute("Valor") }, true, "Agregar Módulo");
                     }
                     else if (unModulo.Valor != unNodo.GetAttribute("Valor"))
                     {
                         unModulo.Valor = unNodo.GetAttribute("Valor");
-                        Guardar(pComponenteInstalacion.Update, unModulo, "Modificar Módulo");
+                        pComponenteInstalacion.Guardar(unModulo, false, "Modificar Módulo");
                     }
                 }
                 foreach (XmlElement unNodo in pParsys.GetElementsByTagName("Actualizador"))
@@ -155,23 +155,15 @@ namespace SevenAuthComponente
                     ActualizadorParsys unActualizador = unContexto.ActualizadorParsys.AsNoTracking().FirstOrDefault(a => a.IdInstalacion == pInstalacion.IdInstalacion && a.Actus == actus);
                     if (unActualizador == null)
                     {
-                        Guardar(pComponenteInstalacion.Insert, new ActualizadorParsys() { IdInstalacion = pInstalacion.IdInstalacion, Actus = actus, Pasad = pasad }, "Agregar Actualizador");
+                        pComponenteInstalacion.Guardar(new ActualizadorParsys() { IdInstalacion = pInstalacion.IdInstalacion, Actus = actus, Pasad = pasad }, true, "Agregar Actualizador");
                     }
                     else if (unActualizador.Pasad != pasad)
                     {
                         unActualizador.Pasad = pasad;
-                        Guardar(pComponenteInstalacion.Update, unActualizador, "Modificar Actualizador");
+                        pComponenteInstalacion.Guardar(unActualizador, false, "Modificar Actualizador");
                     }
                 }
             }
-        }
-
-        private static void Guardar(Action<object, List<Tuple<string, Exception>>, string> pOperacion, object pEntidad, string pDescripcion)
-        {
-            List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
-            pOperacion(pEntidad, ListaErrores, pDescripcion);
-            if (UtilesGral.ExistenErroresDeValidacion(ListaErrores))
-                throw new InvalidOperationException(UtilesGral.GetMensajeValidacion(ListaErrores), ListaErrores[0].Item2);
         }
 
         #endregion Metodos Privados
