@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using SevenDatos;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -92,7 +93,7 @@ namespace SevenAuthComponente
             unaSesion.Ip = pIp;
             unaSesion.Terminal = pIp;
             unaSesion.Programa = "Actualizador";
-            unaSesion.FechaInicio = System.DateTime.Now;
+            unaSesion.FechaInicio = DateTime.Now;
             this.Guardar(unaSesion, true, "Sesión del actualizador");
             return unaSesion.IdSesion;
         }
