@@ -86,9 +86,14 @@ namespace Psig6Interop.Tests
             Assert.Equal(0, unManejador.UsuarioRealizaAccion((int)idUsuario, unaAutenticacion.IdSesion).CodigoError);
             Assert.Equal(1, this.mBase.Escalar("SELECT count(*) " + sesion + " AND \"FechaUltimaAccion\" IS NOT NULL"));
             Assert.Equal(0, unManejador.UpdateTerminalTarea("TAREA9").CodigoError);
+            Assert.Equal(0, unManejador.UsuarioRealizaAccion((int)idUsuario, unaAutenticacion.IdSesion).CodigoError);
             Assert.Equal(1, this.mBase.Escalar("SELECT count(*) " + sesion + " AND \"TerminalPsig\" = 'TAREA9'"));
             Assert.True(unManejador.LimpiarBufferPermisos((int)idUsuario, unaAutenticacion.IdSesion).UsuarioActivo);
-            Assert.Equal(0, unManejador.Desloguear((int)idUsuario, unaAutenticacion.IdSesion, "PSIG").CodigoError);
+            ManejadorPermisos otroManejador = this.mBase.NuevoManejador();
+            otroManejador.CrearComponenteUsuario("TERM2");
+            otroManejador.LimpiarBufferPermisos((int)idUsuario, unaAutenticacion.IdSesion);
+            Assert.Equal(0, otroManejador.Desloguear((int)idUsuario, unaAutenticacion.IdSesion, "PSIG").CodigoError);
+            Assert.Equal(0, unManejador.UsuarioRealizaAccion((int)idUsuario, unaAutenticacion.IdSesion).CodigoError);
             Assert.Equal(1, this.mBase.Escalar("SELECT count(*) " + sesion + " AND \"FechaFin\" IS NOT NULL"));
             Assert.False(unManejador.LimpiarBufferPermisos((int)idUsuario, unaAutenticacion.IdSesion).UsuarioActivo);
         }

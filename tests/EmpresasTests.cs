@@ -77,6 +77,10 @@ namespace Psig6Interop.Tests
             RetornoEmpresasExcel todas = unManejador.GetEmpresasAtributosConexion();
             Assert.Equal(this.mBase.Escalar("SELECT count(*) FROM \"Empresa\""), todas.ListaEmpresas.Count);
             Assert.Equal("Puerto=5432;Servidor=srv", todas.ListaEmpresas.Single(e => e.IdEmpresa == idEmpresa).AtributosConexion);
+
+            this.mBase.Ejecutar("UPDATE \"Empresa\" SET \"Descripcion\" = 'excel nueva' WHERE \"IdEmpresa\" = " + idEmpresa);
+            Assert.Equal("excel nueva", unManejador.GetEmpresasDeUsuarioExcel("excel").ListaEmpresas.Single().Descripcion);
+            Assert.Equal("excel nueva", unManejador.GetEmpresasAtributosConexion().ListaEmpresas.Single(e => e.IdEmpresa == idEmpresa).Descripcion);
         }
     }
 }

@@ -179,6 +179,7 @@ namespace SevenAuthComponente
         public void UsuarioRealizaAccion(int pIdUsuario, long pIdSesion)
         {
             Sesion unaSesion = this.mContexto.Sesion.First(s => s.IdSesion == pIdSesion && s.IdUsuario == pIdUsuario);
+            this.mContexto.Entry(unaSesion).Reload();
             unaSesion.FechaUltimaAccion = DateTime.Now;
             this.Guardar(unaSesion, false, "Registrar acción");
         }
@@ -186,6 +187,7 @@ namespace SevenAuthComponente
         public void Desloguear(int pIdUsuario, long pIdSesion, string pPrograma)
         {
             Sesion unaSesion = this.mContexto.Sesion.First(s => s.IdSesion == pIdSesion && s.IdUsuario == pIdUsuario);
+            this.mContexto.Entry(unaSesion).Reload();
             unaSesion.FechaFin = DateTime.Now;
             this.Guardar(unaSesion, false, "Terminar sesión de " + pPrograma);
         }
@@ -326,12 +328,12 @@ namespace SevenAuthComponente
         public RetornoEmpresasExcel GetEmpresasDeUsuarioExcel(string pUsuario)
         {
             this.mIdUsuario = this.UsuarioObtenerId(pUsuario);
-            return this.ArmarEmpresasExcel(this.UsuarioGetEmpresas(this.mIdUsuario));
+            return this.ArmarEmpresasExcel(this.UsuarioGetEmpresas(this.mIdUsuario).AsNoTracking());
         }
 
         public RetornoEmpresasExcel GetEmpresasAtributosConexion()
         {
-            return this.ArmarEmpresasExcel(this.mContexto.Empresa.OrderBy(e => e.IdEmpresa));
+            return this.ArmarEmpresasExcel(this.mContexto.Empresa.AsNoTracking().OrderBy(e => e.IdEmpresa));
         }
 
         private RetornoEmpresasExcel ArmarEmpresasExcel(IEnumerable<Empresa> pEmpresas)
