@@ -79,8 +79,11 @@ namespace Psig6Interop.Tests
             Assert.Equal(7, unManejador.AddPermisoTodos("PRODUCTO", Permiso(idRol, true, true)).CodigoError);
             Assert.Equal(0, unManejador.UpdatePermisoTodos("PRODUCTO", Permiso(idRol, false, true)).CodigoError);
             Assert.Equal(new bool?[] { false, true }, Criterios(unManejador.GetPermisoTodos(idEmpresa, "PRODUCTO"), idRol));
+            string modificaciones = "SELECT count(*) FROM \"LogEntidad\" WHERE \"Operacion\" = 'Modificacion' AND \"Claves\" IN (SELECT 'IdAccionEntidadRolEmpresa=' || \"IdAccionEntidadRolEmpresa\" FROM \"AccionEntidadRolEmpresa\" WHERE \"IdRolEmpresa\" = " + idRol + ")";
+            Assert.Equal(4, this.mBase.Escalar(modificaciones));
             Assert.Equal(0, unManejador.RemovePermisoTodos("PRODUCTO", idRol).CodigoError);
             Assert.Equal(new bool?[] { null, null }, Criterios(unManejador.GetPermisoTodos(idEmpresa, "PRODUCTO"), idRol));
+            Assert.Equal(6, this.mBase.Escalar(modificaciones));
         }
 
         [Fact]

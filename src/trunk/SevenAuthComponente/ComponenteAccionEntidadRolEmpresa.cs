@@ -125,10 +125,9 @@ namespace SevenAuthComponente
         /// </summary>
         public void GuardarCambiosEnAccionEntidadRolEmpresa(List<AccionEntidadRolEmpresa> pListaAccionEntidadRolEmpresa, List<AccionesSobreDatos> pListaAccionesSobreDatos, List<Tuple<string, Exception>> pListaErrores)
         {
-            foreach (AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in pListaAccionEntidadRolEmpresa)
+            foreach (AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in pListaAccionEntidadRolEmpresa.Where(a => this.mContexto.Entry(a).State == EntityState.Modified).ToList())
             {
-                if (this.mContexto.Entry(unaAccionEntidadRolEmpresa).State == EntityState.Modified)
-                    this.Update(unaAccionEntidadRolEmpresa, pListaErrores, "Guardar criterio");
+                this.Update(unaAccionEntidadRolEmpresa, pListaErrores, "Guardar criterio");
             }
             this.AgregarDatoEnAccionEntidadRolEmpresa(pListaAccionEntidadRolEmpresa, pListaAccionesSobreDatos, pListaErrores);
         }
