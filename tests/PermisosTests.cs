@@ -1,4 +1,7 @@
+using SevenAuthComponente;
+using SevenDatos;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -63,6 +66,30 @@ namespace Psig6Interop.Tests
             Assert.Equal(0, unManejador.RemovePermisos("CLIENTE", "C1", idRol).CodigoError);
             Assert.Empty(unManejador.GetPermisos(idEmpresa, "CLIENTE", "C1").ListaPermisoPsig6);
             Assert.Equal(6, unManejador.RemovePermisos("CLIENTE", "C1", idRol).CodigoError);
+        }
+
+        [Fact]
+        public void EliminarDatoQuitaCadaDatoCargadoEnLaAccion()
+        {
+            (long idEmpresa, long idRol, long idUsuario) = this.mBase.CrearEmpresaConUsuario("eliminar");
+            long idEntidad = this.mBase.CrearEntidad("PROVEEDOR", null, "VER", "BORRAR");
+            ManejadorPermisos unManejador = this.mBase.NuevoManejador();
+            unManejador.AddPermisos("PROVEEDOR", "P1", Permiso(idRol, true, true));
+            unManejador.AddPermisos("PROVEEDOR", "P2", Permiso(idRol, true, true));
+
+            using (ComponenteAccionEntidadRolEmpresa unComponente = new ComponenteAccionEntidadRolEmpresa(this.mBase.ConnectionString))
+            {
+                List<AccionEntidadRolEmpresa> unaLista = unComponente.AccionEntidadRolEmpresaGet(idRol, idEntidad);
+                foreach (AccionEntidadRolEmpresa unaAccion in unaLista)
+                {
+                    unComponente.AccionEntidadRolEmpresaDatoGet(unaAccion.IdAccionEntidadRolEmpresa, "P1");
+                    unComponente.AccionEntidadRolEmpresaDatoGet(unaAccion.IdAccionEntidadRolEmpresa, "P2");
+                }
+                List<Tuple<string, Exception>> unaListaErrores = new List<Tuple<string, Exception>>();
+                unComponente.EliminarDatoEnAccionEntidadRolEmpresa(unaLista, unaListaErrores);
+                Assert.Empty(unaListaErrores);
+            }
+            Assert.Equal(0, this.mBase.Escalar("SELECT count(*) FROM \"AccionEntidadRolEmpresaDato\" d JOIN \"AccionEntidadRolEmpresa\" a USING (\"IdAccionEntidadRolEmpresa\") WHERE a.\"IdRolEmpresa\" = " + idRol));
         }
 
         [Fact]

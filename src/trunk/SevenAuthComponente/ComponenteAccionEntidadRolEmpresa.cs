@@ -136,7 +136,7 @@ namespace SevenAuthComponente
         {
             foreach (AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in pListaAccionEntidadRolEmpresa)
             {
-                foreach (AccionEntidadRolEmpresaDato unDato in unaAccionEntidadRolEmpresa.AccionEntidadRolEmpresaDato)
+                foreach (AccionEntidadRolEmpresaDato unDato in unaAccionEntidadRolEmpresa.AccionEntidadRolEmpresaDato.ToList())
                 {
                     AccionEntidadRolEmpresaDato unDatoGuardado = this.AccionEntidadRolEmpresaDatoGet(unaAccionEntidadRolEmpresa.IdAccionEntidadRolEmpresa, unDato.Valor);
                     if (unDatoGuardado != null)
