@@ -40,6 +40,10 @@ namespace Psig6Interop.Tests
             ManejadorPermisos unManejador = this.mBase.NuevoManejador();
             Assert.Equal(new[] { "VER", "BORRAR" }, unManejador.GetAcciones("ACCIONES").ListaAcciones.Select(a => a.Item2).ToArray());
             Assert.Equal(new[] { Tuple.Create(idRol, "Rol roles"), Tuple.Create(otroRol, "Consulta") }, unManejador.GetRoles(idEmpresa).ListaRoles);
+
+            ManejadorPermisos unManejadorSqlServer = new ManejadorPermisos(BaseDeDatos.Encriptar("TipoMotor=SQLSERVER;Servidor=localhost;Puerto=1433;BaseDeDatos=psig;Usuario=sa;Clave=clave"), BaseDeDatos.LockMotor, BaseDeDatos.Tracer, "TERM1", 1);
+            Assert.Equal(1, unManejadorSqlServer.GetAcciones("ACCIONES").CodigoError);
+            Assert.Equal(1, unManejadorSqlServer.GetRoles(idEmpresa).CodigoError);
         }
 
         [Fact]
@@ -54,6 +58,8 @@ namespace Psig6Interop.Tests
             Assert.Equal(2, this.mBase.Escalar("SELECT count(*) FROM \"AccionEntidadRolEmpresa\" WHERE \"IdRolEmpresa\" = " + idRol + " AND \"CriterioAuthPositivo\" IS NULL"));
             Assert.Equal(4, unManejador.AddPermisos("CLIENTE", "C1", Permiso(idRol, true, true)).CodigoError);
             Assert.Equal(2, unManejador.AddPermisos("NO_EXISTE", "C1", Permiso(idRol, true, true)).CodigoError);
+            Assert.Equal(1, unManejador.AddPermisos("CLIENTE", null, Permiso(idRol, true, true)).CodigoError);
+            Assert.Equal(1, unManejador.AddPermisos("CLIENTE", "C1", Permiso(otroRol + 1000, true, true)).CodigoError);
             RetornoGetPermisos permisos = unManejador.GetPermisos(idEmpresa, "CLIENTE", "C1");
             Assert.Equal(new bool?[] { true, false }, Criterios(permisos, idRol));
             Assert.DoesNotContain(permisos.ListaPermisoPsig6, p => p.IdRolEmpresa == otroRol);

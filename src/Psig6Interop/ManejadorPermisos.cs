@@ -1569,8 +1569,14 @@ namespace Psig6Interop
             }
             finally
             {
-                unComponenteEntidad.Dispose();
-                unComponenteAccionEntidad.Dispose();
+                if (unComponenteEntidad != null)
+                {
+                    unComponenteEntidad.Dispose();
+                }
+                if (unComponenteAccionEntidad != null)
+                {
+                    unComponenteAccionEntidad.Dispose();
+                }
             }
             return respuesta;
         }
@@ -1598,7 +1604,10 @@ namespace Psig6Interop
             }
             finally
             {
-                unComponenteEmpresa.Dispose();
+                if (unComponenteEmpresa != null)
+                {
+                    unComponenteEmpresa.Dispose();
+                }
             }
             return respuesta;
         }
@@ -1929,6 +1938,11 @@ namespace Psig6Interop
                     }
                     List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
                     unComponenteAccionEntidadRolEmpresa.EliminarDatoEnAccionEntidadRolEmpresa(ListaAccionesSobreDatos, ListaErrores);
+                    if (UtilesGral.ExistenErroresDeValidacion(ListaErrores))
+                    {
+                        respuesta.CodigoError = 1;
+                        respuesta.Descripcion = UtilesGral.GetMensajeValidacion(ListaErrores);
+                    }
                 }
                 else
                 {
@@ -2007,6 +2021,11 @@ namespace Psig6Interop
                     }
                     List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
                     unComponenteAccionEntidadRolEmpresa.GuardarCambiosEnAccionEntidadRolEmpresa(unaListaAccionEntidadXRol, ListaAccionesSobreDatos, ListaErrores);
+                    if (UtilesGral.ExistenErroresDeValidacion(ListaErrores))
+                    {
+                        respuesta.CodigoError = 1;
+                        respuesta.Descripcion = UtilesGral.GetMensajeValidacion(ListaErrores);
+                    }
                 }
                 else
                 {
@@ -2085,6 +2104,11 @@ namespace Psig6Interop
                     }
                     List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
                     unComponenteAccionEntidadRolEmpresa.AgregarDatoEnAccionEntidadRolEmpresa(unaListaAccionEntidadXRol, ListaAccionesSobreDatos, ListaErrores);
+                    if (UtilesGral.ExistenErroresDeValidacion(ListaErrores))
+                    {
+                        respuesta.CodigoError = 1;
+                        respuesta.Descripcion = UtilesGral.GetMensajeValidacion(ListaErrores);
+                    }
                 }
                 else
                 {
@@ -2145,6 +2169,11 @@ namespace Psig6Interop
                 List<AccionesSobreDatos> ListaAccionesSobreDatos = new List<AccionesSobreDatos>();
                 List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
                 unComponenteAccionEntidadRolEmpresa.GuardarCambiosEnAccionEntidadRolEmpresa(unaListaAccionEntidadXRol, ListaAccionesSobreDatos, ListaErrores);
+                if (UtilesGral.ExistenErroresDeValidacion(ListaErrores))
+                {
+                    respuesta.CodigoError = 1;
+                    respuesta.Descripcion = UtilesGral.GetMensajeValidacion(ListaErrores);
+                }
             }
             catch (Exception e)
             {
@@ -2193,6 +2222,11 @@ namespace Psig6Interop
                 List<AccionesSobreDatos> ListaAccionesSobreDatos = new List<AccionesSobreDatos>();
                 List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
                 unComponenteAccionEntidadRolEmpresa.GuardarCambiosEnAccionEntidadRolEmpresa(unaListaAccionEntidadXRol, ListaAccionesSobreDatos, ListaErrores);
+                if (UtilesGral.ExistenErroresDeValidacion(ListaErrores))
+                {
+                    respuesta.CodigoError = 1;
+                    respuesta.Descripcion = UtilesGral.GetMensajeValidacion(ListaErrores);
+                }
             }
             catch (Exception e)
             {
@@ -2236,6 +2270,11 @@ namespace Psig6Interop
                 List<long> EntidadesSeleccionadas = new List<long>();
                 EntidadesSeleccionadas.Add(pIdEntidad);
                 unComponenteAccionEntidadRolEmpresa.AgregarEntidades(pIdRolEmpresa, EntidadesSeleccionadas, pCriterioGeneral, ListaErrores);
+                if (UtilesGral.ExistenErroresDeValidacion(ListaErrores))
+                {
+                    respuesta.CodigoError = 1;
+                    respuesta.Descripcion = UtilesGral.GetMensajeValidacion(ListaErrores);
+                }
             }
             catch (Exception ex)
             {
