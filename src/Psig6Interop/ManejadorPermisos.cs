@@ -241,8 +241,13 @@ namespace Psig6Interop
                     idUsuarioAuxiliar = auxiliar.UsuarioObtenerId(pUsuario);
                 else
                     idUsuarioAuxiliar = -1;
+                auxiliar.Dispose();
 
                 var unaTraza = Utiles.ArmarTraza(idUsuarioAuxiliar, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "Autenticar", "Autenticar", "", pTerminal, idProceso, mConnectionStringSistema);
+                if (this.mComponenteUsuario != null)
+                {
+                    this.mComponenteUsuario.Dispose();
+                }
                 this.mComponenteUsuario = new ComponenteUsuario(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
                 this.mComponenteUsuario.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
@@ -817,7 +822,7 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    AltaMenu(pCodigo, pDescripcion, pIdEmpresa);
+                    respuesta = AltaMenu(pCodigo, pDescripcion, pIdEmpresa);
                 }
             }
             catch (Exception ex)
@@ -980,7 +985,7 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    AltaPadnom(pCodigo, pIdEmpresa);
+                    respuesta = AltaPadnom(pCodigo, pIdEmpresa);
                 }
             }
             catch (Exception ex)
@@ -1538,6 +1543,11 @@ namespace Psig6Interop
                 AuditarError("ParametroGlobalEmpresaUsuario", "GetParametroGlobalEmpresaUsuario", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
             }
+            finally
+            {
+                unComponenteEmpresa.Dispose();
+                unComponenteParametroGlobalEmpresaUsuario.Dispose();
+            }
             return respuesta;
         }
         #endregion ParametroGlobalEmpresaUsuario
@@ -1910,6 +1920,7 @@ namespace Psig6Interop
             {
                 ComponenteUsuario unComponenteUsuario = new ComponenteUsuario(this.mConnectionStringSistema);
                 unComponenteAccionEntidadRolEmpresa.Usuario = unComponenteUsuario.UsuarioGet(this.mIdUsuario);
+                unComponenteUsuario.Dispose();
                 List<AccionEntidadRolEmpresa> unaListaAccionEntidadXRol = unComponenteAccionEntidadRolEmpresa.AccionEntidadRolEmpresaGet(pIdRolEmpresa, pIdEntidad);
                 bool EncontreElDato = false;
                 foreach (AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in unaListaAccionEntidadXRol)
@@ -1989,6 +2000,7 @@ namespace Psig6Interop
             {
                 ComponenteUsuario unComponenteUsuario = new ComponenteUsuario(this.mConnectionStringSistema);
                 unComponenteAccionEntidadRolEmpresa.Usuario = unComponenteUsuario.UsuarioGet(this.mIdUsuario);
+                unComponenteUsuario.Dispose();
                 List<AccionEntidadRolEmpresa> unaListaAccionEntidadXRol = unComponenteAccionEntidadRolEmpresa.AccionEntidadRolEmpresaGet(pUnaLineaPermiso.IdRolEmpresa, pIdEntidad);
                 bool EncontreElDato = false;
                 foreach (AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in unaListaAccionEntidadXRol)
@@ -2072,6 +2084,7 @@ namespace Psig6Interop
             {
                 ComponenteUsuario unComponenteUsuario = new ComponenteUsuario(this.mConnectionStringSistema);
                 unComponenteAccionEntidadRolEmpresa.Usuario = unComponenteUsuario.UsuarioGet(this.mIdUsuario);
+                unComponenteUsuario.Dispose();
                 List<AccionEntidadRolEmpresa> unaListaAccionEntidadXRol = unComponenteAccionEntidadRolEmpresa.AccionEntidadRolEmpresaGet(pUnaLineaPermiso.IdRolEmpresa, pIdEntidad);
                 bool EncontreElDato = false;
                 foreach (AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in unaListaAccionEntidadXRol)
@@ -2155,6 +2168,7 @@ namespace Psig6Interop
             {
                 ComponenteUsuario unComponenteUsuario = new ComponenteUsuario(this.mConnectionStringSistema);
                 unComponenteAccionEntidadRolEmpresa.Usuario = unComponenteUsuario.UsuarioGet(this.mIdUsuario);
+                unComponenteUsuario.Dispose();
                 List<AccionEntidadRolEmpresa> unaListaAccionEntidadXRol = unComponenteAccionEntidadRolEmpresa.AccionEntidadRolEmpresaGet(pUnaLineaPermiso.IdRolEmpresa, pIdEntidad);        
                 foreach (SevenDatos.AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in unaListaAccionEntidadXRol)
                 {
@@ -2213,6 +2227,7 @@ namespace Psig6Interop
             {
                 ComponenteUsuario unComponenteUsuario = new ComponenteUsuario(this.mConnectionStringSistema);
                 unComponenteAccionEntidadRolEmpresa.Usuario = unComponenteUsuario.UsuarioGet(this.mIdUsuario);
+                unComponenteUsuario.Dispose();
                 List<AccionEntidadRolEmpresa> unaListaAccionEntidadXRol = unComponenteAccionEntidadRolEmpresa.AccionEntidadRolEmpresaGet(pIdRolEmpresa, pIdEntidad);
 
                 foreach (SevenDatos.AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in unaListaAccionEntidadXRol)
@@ -2266,6 +2281,7 @@ namespace Psig6Interop
             {
                 ComponenteUsuario unComponenteUsuario = new ComponenteUsuario(this.mConnectionStringSistema);
                 unComponenteAccionEntidadRolEmpresa.Usuario = unComponenteUsuario.UsuarioGet(this.mIdUsuario);
+                unComponenteUsuario.Dispose();
                 List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
                 List<long> EntidadesSeleccionadas = new List<long>();
                 EntidadesSeleccionadas.Add(pIdEntidad);
@@ -2293,17 +2309,31 @@ namespace Psig6Interop
         private SevenDatos.Entidad GetEntidad(string pEntidad)
         {
             ComponenteEntidad unComponenteEntidad = new ComponenteEntidad(this.mConnectionStringSistema);
-            return unComponenteEntidad.EntidadGet(pEntidad);
+            try
+            {
+                return unComponenteEntidad.EntidadGet(pEntidad);
+            }
+            finally
+            {
+                unComponenteEntidad.Dispose();
+            }
         }
 
         private bool ExisteRelacionRolEntidad(long pIdRolEmpresa, long pIdEntidad)
         {
             var unComponenteAccionEntidadRolEmpresa = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema);
-            if (unComponenteAccionEntidadRolEmpresa.AccionEntidadRolEmpresaGet(pIdRolEmpresa, pIdEntidad).Count > 0)
+            try
             {
-                return true;
+                if (unComponenteAccionEntidadRolEmpresa.AccionEntidadRolEmpresaGet(pIdRolEmpresa, pIdEntidad).Count > 0)
+                {
+                    return true;
+                }
+                return false;
             }
-            return false;
+            finally
+            {
+                unComponenteAccionEntidadRolEmpresa.Dispose();
+            }
         }
         #endregion Par
 
@@ -2474,6 +2504,8 @@ namespace Psig6Interop
             finally
             {
                 unComponenteInstalacion.Dispose();
+                unComponenteParametroGlobalEmpresaUsuario.Dispose();
+                unComponenteParametroGlobal.Dispose();
             }
             return respuesta;
         }
