@@ -1507,6 +1507,7 @@ namespace Psig6Interop
             unaEmpresa = unComponenteEmpresa.EmpresaGet(pIdEmpresa);
             if (unaEmpresa == null)
             {
+                unComponenteEmpresa.Dispose();
                 throw new PsigException(ConstantesEmpresa.GetDescripcion(3), 3);
             }
             try
@@ -1520,6 +1521,7 @@ namespace Psig6Interop
                 respuesta.CodigoError = 20;
                 respuesta.Descripcion = CtesRespuestasDadas.GetDescription(20);
                 AuditarError("ParametroGlobalEmpresaUsuario", "GetParametroGlobalEmpresaUsuario", ex.Message, UtilesGral.GetWholeMessage(ex));
+                unComponenteEmpresa.Dispose();
                 return respuesta;
             }
             try
