@@ -483,9 +483,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteParamInstalacion", "_Create", "", string.IsNullOrEmpty(mTerminalPsig) ? UtilesGral.GetTerminal() : mTerminalPsig, string.IsNullOrEmpty(mIdProceso) ? "1" : mIdProceso, mConnectionStringSistema);
-                ComponenteInstalacion unComponenteInstalacionNoWeb = new ComponenteInstalacion(this.mConnectionStringSistema, this.mTracerParaNotificacionSistema, this.mFullClassNameLockMotorSistema);
-                unComponenteInstalacionNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                componenteInstalacion = unComponenteInstalacionNoWeb;
+                componenteInstalacion = new ComponenteInstalacion(this.mConnectionStringSistema, this.mTracerParaNotificacionSistema, this.mFullClassNameLockMotorSistema);
+                componenteInstalacion.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -738,9 +737,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteMenu", "CrearComponenteMenu", "", mTerminalPsig, mIdProceso, mConnectionStringSistema, pIdEmpresa);
-                ComponenteMenu unComponenteMenuNoWeb = new ComponenteMenu(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteMenuNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteMenu = unComponenteMenuNoWeb;
+                unComponenteMenu = new ComponenteMenu(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteMenu.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -791,9 +789,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteMenu", "CrearComponenteMenu", "", mTerminalPsig, mIdProceso, mConnectionStringSistema, pIdEmpresa);
-                ComponenteMenu unComponenteMenuNoWeb = new ComponenteMenu(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteMenuNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteMenu = unComponenteMenuNoWeb;
+                unComponenteMenu = new ComponenteMenu(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteMenu.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -844,9 +841,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteMenu", "CrearComponenteMenu", "", mTerminalPsig, mIdProceso, mConnectionStringSistema, pIdEmpresa);
-                ComponenteMenu unComponenteMenuNoWeb = new ComponenteMenu(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteMenuNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteMenu = unComponenteMenuNoWeb;
+                unComponenteMenu = new ComponenteMenu(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteMenu.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -903,9 +899,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponentePadnom", "CrearComponentePadnom", "", mTerminalPsig, mIdProceso, mConnectionStringSistema, pIdEmpresa);
-                ComponentePadnom unComponentePadnomNoWeb = new ComponentePadnom(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponentePadnomNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponentePadnom = unComponentePadnomNoWeb;
+                unComponentePadnom = new ComponentePadnom(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponentePadnom.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -955,9 +950,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponentePadnom", "CrearComponentePadnom", "", mTerminalPsig, mIdProceso, mConnectionStringSistema, pIdEmpresa);
-                ComponentePadnom unComponentePadnomNoWeb = new ComponentePadnom(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponentePadnomNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponentePadnom = unComponentePadnomNoWeb;
+                unComponentePadnom = new ComponentePadnom(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponentePadnom.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -1007,9 +1001,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponentePadnom", "CrearComponentePadnom", "", mTerminalPsig, mIdProceso, mConnectionStringSistema, pIdEmpresa);
-                ComponentePadnom unComponentePadnomNoWeb = new ComponentePadnom(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponentePadnomNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponentePadnom = unComponentePadnomNoWeb;
+                unComponentePadnom = new ComponentePadnom(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponentePadnom.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -1066,9 +1059,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteSesion", "CrearComponenteSesion", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteSesion unComponenteSesionNoWeb = new ComponenteSesion(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, -1, true);
-                unComponenteSesionNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteSesion = unComponenteSesionNoWeb;
+                unComponenteSesion = new ComponenteSesion(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, -1, true);
+                unComponenteSesion.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -1120,9 +1112,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteDefsCom", "CrearComponenteDefsCom", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteDefsCom unComponenteDefsComNoWeb = new ComponenteDefsCom(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteDefsComNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteDefsCom = unComponenteDefsComNoWeb;
+                unComponenteDefsCom = new ComponenteDefsCom(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteDefsCom.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -1134,9 +1125,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteAccionSistema", "CrearComponenteAccionSistema", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteAccionSistema unComponenteAccionSistemaNoWeb = new ComponenteAccionSistema(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteAccionSistemaNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteAccionSistema = unComponenteAccionSistemaNoWeb;
+                unComponenteAccionSistema = new ComponenteAccionSistema(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteAccionSistema.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -1215,9 +1205,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteDefsCom", "CrearComponenteDefsCom", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteDefsCom unComponenteDefsComNoWeb = new ComponenteDefsCom(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteDefsComNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteDefsCom = unComponenteDefsComNoWeb;
+                unComponenteDefsCom = new ComponenteDefsCom(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteDefsCom.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -1360,9 +1349,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteAccionSistema", "CrearComponenteAccionSistema", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteAccionSistema unComponenteAccionSistemaNoWeb = new ComponenteAccionSistema(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteAccionSistemaNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteAccionSistema = unComponenteAccionSistemaNoWeb;
+                unComponenteAccionSistema = new ComponenteAccionSistema(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteAccionSistema.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -1439,9 +1427,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteAccionSistema", "CrearComponenteAccionSistema", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteAccionSistema unComponenteAccionSistemaNoWeb = new ComponenteAccionSistema(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteAccionSistemaNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteAccionSistema = unComponenteAccionSistemaNoWeb;
+                unComponenteAccionSistema = new ComponenteAccionSistema(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteAccionSistema.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -1907,9 +1894,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "RemovePermisos", "RemovePermisos", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteAccionEntidadRolEmpresa unComponenteAccionEntidadRolEmpresaNoWeb = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteAccionEntidadRolEmpresaNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteAccionEntidadRolEmpresa = unComponenteAccionEntidadRolEmpresaNoWeb;
+                unComponenteAccionEntidadRolEmpresa = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteAccionEntidadRolEmpresa.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -1987,9 +1973,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "UpdatePermisos", "UpdatePermisos", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteAccionEntidadRolEmpresa unComponenteAccionEntidadRolEmpresaNoWeb = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteAccionEntidadRolEmpresaNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteAccionEntidadRolEmpresa = unComponenteAccionEntidadRolEmpresaNoWeb;
+                unComponenteAccionEntidadRolEmpresa = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteAccionEntidadRolEmpresa.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -2071,9 +2056,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "AddPermisos", "AddPermisos", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteAccionEntidadRolEmpresa unComponenteAccionEntidadRolEmpresaNoWeb = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteAccionEntidadRolEmpresaNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteAccionEntidadRolEmpresa = unComponenteAccionEntidadRolEmpresaNoWeb;
+                unComponenteAccionEntidadRolEmpresa = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteAccionEntidadRolEmpresa.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -2155,9 +2139,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "UpdatePermisoTodos", "UpdatePermisoTodos", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteAccionEntidadRolEmpresa unComponenteAccionEntidadRolEmpresaNoWeb = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteAccionEntidadRolEmpresaNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteAccionEntidadRolEmpresa = unComponenteAccionEntidadRolEmpresaNoWeb;
+                unComponenteAccionEntidadRolEmpresa = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteAccionEntidadRolEmpresa.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -2214,9 +2197,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "RemovePermisoTodos", "RemovePermisoTodos", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteAccionEntidadRolEmpresa unComponenteAccionEntidadRolEmpresaNoWeb = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteAccionEntidadRolEmpresaNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteAccionEntidadRolEmpresa = unComponenteAccionEntidadRolEmpresaNoWeb;
+                unComponenteAccionEntidadRolEmpresa = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteAccionEntidadRolEmpresa.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -2268,9 +2250,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "AddPermisos", "AddPermisos", "", mTerminalPsig, mIdProceso, mConnectionStringSistema);
-                ComponenteAccionEntidadRolEmpresa unComponenteAccionEntidadRolEmpresaNoWeb = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
-                unComponenteAccionEntidadRolEmpresaNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteAccionEntidadRolEmpresa = unComponenteAccionEntidadRolEmpresaNoWeb;
+                unComponenteAccionEntidadRolEmpresa = new ComponenteAccionEntidadRolEmpresa(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true);
+                unComponenteAccionEntidadRolEmpresa.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -2454,9 +2435,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteParamInstalacion", "_Create", "", string.IsNullOrEmpty(mTerminalPsig) ? UtilesGral.GetTerminal() : mTerminalPsig, string.IsNullOrEmpty(mIdProceso) ? "1" : mIdProceso, mConnectionStringSistema);
-                ComponenteInstalacion unComponenteInstalacionNoWeb = new ComponenteInstalacion(this.mConnectionStringSistema, this.mTracerParaNotificacionSistema, this.mFullClassNameLockMotorSistema);
-                unComponenteInstalacionNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteInstalacion = unComponenteInstalacionNoWeb;
+                unComponenteInstalacion = new ComponenteInstalacion(this.mConnectionStringSistema, this.mTracerParaNotificacionSistema, this.mFullClassNameLockMotorSistema);
+                unComponenteInstalacion.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
@@ -2537,9 +2517,8 @@ namespace Psig6Interop
             try
             {
                 var unaTraza = Utiles.ArmarTraza(idUsuarioTraza, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "CrearComponenteParamInstalacion", "_Create", "", string.IsNullOrEmpty(mTerminalPsig) ? UtilesGral.GetTerminal() : mTerminalPsig, string.IsNullOrEmpty(mIdProceso) ? "1" : mIdProceso, mConnectionStringSistema);
-                ComponenteInstalacion unComponenteInstalacionNoWeb = new ComponenteInstalacion(this.mConnectionStringSistema, this.mTracerParaNotificacionSistema, this.mFullClassNameLockMotorSistema);
-                unComponenteInstalacionNoWeb.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
-                unComponenteInstalacion = unComponenteInstalacionNoWeb;
+                unComponenteInstalacion = new ComponenteInstalacion(this.mConnectionStringSistema, this.mTracerParaNotificacionSistema, this.mFullClassNameLockMotorSistema);
+                unComponenteInstalacion.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
             }
             catch (Exception ex)
             {
