@@ -69,7 +69,7 @@ namespace Psig6Interop
             }
             catch (System.Exception ex)
             {
-                string mensaje = CtesRespuestasDadas.GetDescription(18);
+                string mensaje = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoManejadorPermisos);
                 AuditarError("Usuario", " Error Creando el Manejador Permisos", mensaje, ex.GetWholeMessage());
                 throw ex;
             }
@@ -100,7 +100,7 @@ namespace Psig6Interop
 
                 if (pSoyServiceBroker)
                 {
-                    this.mIdUsuario = 1;
+                    this.mIdUsuario = ComponenteUsuario.IdUsuarioSystem;
                 }
                 else
                 {
@@ -109,7 +109,7 @@ namespace Psig6Interop
             }
             catch (System.Exception ex)
             {
-                string mensaje = CtesRespuestasDadas.GetDescription(18);
+                string mensaje = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoManejadorPermisos);
                 AuditarError("Usuario", " Error Creando el Manejador Permisos", mensaje, ex.GetWholeMessage());
                 throw ex;
             }
@@ -205,8 +205,8 @@ namespace Psig6Interop
             {
                 if (this.mComponenteUsuario != null)
                 {
-                    respuesta.CodigoError = 14;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(14);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorComponenteUsuarioExiste;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorComponenteUsuarioExiste);
                     AuditarError("Usuario", "CrearComponenteUsuario", respuesta.Descripcion, respuesta.Descripcion);
                     return respuesta;
                 }
@@ -216,8 +216,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 8;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(8);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteUsuario;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteUsuario);
                 AuditarError("Usuario", "CrearComponenteUsuario", respuesta.Descripcion, ex.GetWholeMessage());
                 return respuesta;
             }
@@ -261,7 +261,7 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.Codigo = 8;
+                respuesta.Codigo = CtesRespuestasDadas.ErrorCreandoComponenteUsuario;
                 respuesta.Descripcion = ex.Message;
                 AuditarError("Usuario", "Autenticar", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
@@ -339,7 +339,7 @@ namespace Psig6Interop
                         }
                         else
                         {
-                            throw new PsigException(ConstantesEmpresa.GetDescripcion(32), 32);
+                            throw new PsigException(ConstantesEmpresa.GetDescripcion(ConstantesEmpresa.UsuarioSinEmpresa), ConstantesEmpresa.UsuarioSinEmpresa);
                         }
                     }
                 }
@@ -355,7 +355,7 @@ namespace Psig6Interop
             {
                 using (ComponenteUsuario auxiliar = new ComponenteUsuario(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, true))
                 {
-                    var unaTraza = Utiles.ArmarTraza(1, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "DameMatrizSystem", "DameMatrizSystem", "", pTerminalPsig, UtilesGral.GetFechaStringConFormato(), mConnectionStringSistema);
+                    var unaTraza = Utiles.ArmarTraza(ComponenteUsuario.IdUsuarioSystem, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), "DameMatrizSystem", "DameMatrizSystem", "", pTerminalPsig, UtilesGral.GetFechaStringConFormato(), mConnectionStringSistema);
                     auxiliar.Notificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
                     mIdProceso = auxiliar.GetIdProceso();
                     respuesta.matriz = auxiliar.DameMatrizSystem(pPrograma);
@@ -370,8 +370,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 9;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(9);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorGetMatrizSystem;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorGetMatrizSystem);
                 AuditarError("Usuario", "DameMatrizSystem", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
             }
@@ -488,8 +488,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 19;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(19);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteInstalacion;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteInstalacion);
                 AuditarError("Instalacion", "GetInstalaciones", ex.Message, UtilesGral.GetWholeMessage(ex) + " MConnectionStringSistema: " + this.mConnectionStringSistema);
                 return respuesta;
             }
@@ -766,8 +766,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 4;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(4);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorExisteDato);
                 }
             }
             catch (Exception ex)
@@ -876,8 +876,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 6;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(6);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorNOExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNOExisteDato);
                 }
             }
             catch (Exception ex)
@@ -927,8 +927,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 4;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(4);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorExisteDato);
                 }
             }
             catch (Exception ex)
@@ -1036,8 +1036,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 6;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(6);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorNOExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNOExisteDato);
                 }
             }
             catch (Exception ex)
@@ -1088,8 +1088,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 6;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(6);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorNOExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNOExisteDato);
                 }
             }
             catch (Exception ex)
@@ -1158,8 +1158,8 @@ namespace Psig6Interop
                     }
                     else
                     {
-                        respuesta.CodigoError = 4;
-                        respuesta.Descripcion = CtesRespuestasDadas.GetDescription(4);
+                        respuesta.CodigoError = CtesRespuestasDadas.ErrorExisteDato;
+                        respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorExisteDato);
                     }
 
                 }
@@ -1234,8 +1234,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 6;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(6);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorNOExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNOExisteDato);
                 }
 
             }
@@ -1364,8 +1364,8 @@ namespace Psig6Interop
                 var AccionSistemaEncontrada = unComponenteAccionSistema.AccionSistemaGetAccionPsig(pPsigLinsCom.Accion).FirstOrDefault<AccionSistema>();
                 if (AccionSistemaEncontrada != null)
                 {
-                    respuesta.CodigoError = 4;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(4);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorExisteDato);
                     return respuesta;
                 }
             }
@@ -1453,8 +1453,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 6;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(6);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorNOExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNOExisteDato);
                     return respuesta;
                 }
             }
@@ -1486,8 +1486,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 22;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(22);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteEmpresa;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteEmpresa);
                 AuditarError("Empresa", "GetParametroGlobalEmpresaUsuario", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
             }
@@ -1495,7 +1495,7 @@ namespace Psig6Interop
             if (unaEmpresa == null)
             {
                 unComponenteEmpresa.Dispose();
-                throw new PsigException(ConstantesEmpresa.GetDescripcion(3), 3);
+                throw new PsigException(ConstantesEmpresa.GetDescripcion(ConstantesEmpresa.NoExisteEmpresa), ConstantesEmpresa.NoExisteEmpresa);
             }
             try
             {
@@ -1505,8 +1505,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 20;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(20);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteParametroGlobalEmpresaUsuario;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteParametroGlobalEmpresaUsuario);
                 AuditarError("ParametroGlobalEmpresaUsuario", "GetParametroGlobalEmpresaUsuario", ex.Message, UtilesGral.GetWholeMessage(ex));
                 unComponenteEmpresa.Dispose();
                 return respuesta;
@@ -1520,8 +1520,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 6;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(6);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorNOExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNOExisteDato);
                     return respuesta;
                 }
             }
@@ -1747,8 +1747,8 @@ namespace Psig6Interop
             if (unaEntidad == null)
             {
                 Retorno respuestaErrorEntidadNull = new Retorno();
-                respuestaErrorEntidadNull.CodigoError = 2;
-                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(2);
+                respuestaErrorEntidadNull.CodigoError = CtesRespuestasDadas.ErrorNoExisteEntidad;
+                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteEntidad);
                 AuditarError("AddPermisos", "AddPermisos", respuestaErrorEntidadNull.Descripcion, respuestaErrorEntidadNull.Descripcion);
                 return respuestaErrorEntidadNull;
 
@@ -1770,8 +1770,8 @@ namespace Psig6Interop
             if (unaEntidad == null)
             {
                 Retorno respuestaErrorEntidadNull = new Retorno();
-                respuestaErrorEntidadNull.CodigoError = 2;
-                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(2);
+                respuestaErrorEntidadNull.CodigoError = CtesRespuestasDadas.ErrorNoExisteEntidad;
+                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteEntidad);
                 AuditarError("UpdatePermisos", "UpdatePermisos", respuestaErrorEntidadNull.Descripcion, respuestaErrorEntidadNull.Descripcion);
                 return respuestaErrorEntidadNull;
 
@@ -1779,8 +1779,8 @@ namespace Psig6Interop
             if (!ExisteRelacionRolEntidad(pUnaLineaPermiso.IdRolEmpresa, unaEntidad.IdEntidad))
             {
                 Retorno Respuesta = new Retorno();
-                Respuesta.CodigoError = 5;
-                Respuesta.Descripcion = CtesRespuestasDadas.GetDescription(5);
+                Respuesta.CodigoError = CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol;
+                Respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol);
                 AuditarError("UpdatePermisos", "UpdatePermisos", Respuesta.Descripcion, Respuesta.Descripcion);
                 return Respuesta;
             }
@@ -1793,8 +1793,8 @@ namespace Psig6Interop
             if (unaEntidad == null)
             {
                 Retorno respuestaErrorEntidadNull = new Retorno();
-                respuestaErrorEntidadNull.CodigoError = 2;
-                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(2);
+                respuestaErrorEntidadNull.CodigoError = CtesRespuestasDadas.ErrorNoExisteEntidad;
+                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteEntidad);
                 AuditarError("RemovePermisos", "RemovePermisos", respuestaErrorEntidadNull.Descripcion, respuestaErrorEntidadNull.Descripcion);
                 return respuestaErrorEntidadNull;
 
@@ -1802,8 +1802,8 @@ namespace Psig6Interop
             if (!ExisteRelacionRolEntidad(pIdRolEmpresa, unaEntidad.IdEntidad))
             {
                 Retorno respuestaErrorEntidadNull = new Retorno();
-                respuestaErrorEntidadNull.CodigoError = 5;
-                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(5);
+                respuestaErrorEntidadNull.CodigoError = CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol;
+                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol);
                 AuditarError("RemovePermisos", "RemovePermisos", respuestaErrorEntidadNull.Descripcion, respuestaErrorEntidadNull.Descripcion);
                 return respuestaErrorEntidadNull;
             }
@@ -1816,8 +1816,8 @@ namespace Psig6Interop
             if (unaEntidad == null)
             {
                 Retorno respuestaErrorEntidadNull = new Retorno();
-                respuestaErrorEntidadNull.CodigoError = 2;
-                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(2);
+                respuestaErrorEntidadNull.CodigoError = CtesRespuestasDadas.ErrorNoExisteEntidad;
+                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteEntidad);
                 AuditarError("AddPermisoTodos", "AddPermisoTodos", respuestaErrorEntidadNull.Descripcion, respuestaErrorEntidadNull.Descripcion);
                 return respuestaErrorEntidadNull;
 
@@ -1832,8 +1832,8 @@ namespace Psig6Interop
                 return UpdatePesosTodosEnAccionesDelRol(unaEntidad.IdEntidad, pUnaLineaPermiso);
             }
             Retorno Respuesta = new Retorno();
-            Respuesta.CodigoError = 7;
-            Respuesta.Descripcion = CtesRespuestasDadas.GetDescription(7);
+            Respuesta.CodigoError = CtesRespuestasDadas.ErrorExistePesosTodos;
+            Respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorExistePesosTodos);
             AuditarError("AddPermisoTodos", "AddPermisoTodos", Respuesta.Descripcion, Respuesta.Descripcion);
             return Respuesta;
 
@@ -1845,8 +1845,8 @@ namespace Psig6Interop
             if (unaEntidad == null)
             {
                 Retorno respuestaErrorEntidadNull = new Retorno();
-                respuestaErrorEntidadNull.CodigoError = 2;
-                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(2);
+                respuestaErrorEntidadNull.CodigoError = CtesRespuestasDadas.ErrorNoExisteEntidad;
+                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteEntidad);
                 AuditarError("UpdatePermisoTodos", "UpdatePermisoTodos", respuestaErrorEntidadNull.Descripcion, respuestaErrorEntidadNull.Descripcion);
                 return respuestaErrorEntidadNull;
 
@@ -1856,8 +1856,8 @@ namespace Psig6Interop
                 return UpdatePesosTodosEnAccionesDelRol(unaEntidad.IdEntidad, pUnaLineaPermiso);
             }
             Retorno Respuesta = new Retorno();
-            Respuesta.CodigoError = 5;
-            Respuesta.Descripcion = CtesRespuestasDadas.GetDescription(5);
+            Respuesta.CodigoError = CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol;
+            Respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol);
             AuditarError("UpdatePermisoTodos", "UpdatePermisoTodos", Respuesta.Descripcion, Respuesta.Descripcion);
             return Respuesta;
         }
@@ -1868,8 +1868,8 @@ namespace Psig6Interop
             if (unaEntidad == null)
             {
                 Retorno respuestaErrorEntidadNull = new Retorno();
-                respuestaErrorEntidadNull.CodigoError = 2;
-                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(2);
+                respuestaErrorEntidadNull.CodigoError = CtesRespuestasDadas.ErrorNoExisteEntidad;
+                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteEntidad);
                 AuditarError("UpdatePermisoTodos", "UpdatePermisoTodos", respuestaErrorEntidadNull.Descripcion, respuestaErrorEntidadNull.Descripcion);
                 return respuestaErrorEntidadNull;
 
@@ -1879,8 +1879,8 @@ namespace Psig6Interop
                 return RemovePesosTodosEnAccionesDelRol(unaEntidad.IdEntidad, pIdRolEmpresa);
             }
             Retorno Respuesta = new Retorno();
-            Respuesta.CodigoError = 5;
-            Respuesta.Descripcion = CtesRespuestasDadas.GetDescription(5);
+            Respuesta.CodigoError = CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol;
+            Respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol);
             AuditarError("UpdatePermisoTodos", "UpdatePermisoTodos", Respuesta.Descripcion, Respuesta.Descripcion);
             return Respuesta;
         }
@@ -1899,8 +1899,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 3;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(3);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponente;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponente);
                 AuditarError("RemovePermisos", "RemovePermisos", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
             }
@@ -1945,8 +1945,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 6;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(6);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorNOExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNOExisteDato);
                     return respuesta;
                 }
             }
@@ -1978,8 +1978,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 3;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(3);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponente;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponente);
                 AuditarError("UpdatePermisos", "UpdatePermisos", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
             }
@@ -2028,8 +2028,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 6;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(6);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorNOExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNOExisteDato);
                     return respuesta;
                 }
             }
@@ -2061,8 +2061,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 3;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(3);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponente;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponente);
                 AuditarError("AddPermisos", "AddPermisos", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
             }
@@ -2111,8 +2111,8 @@ namespace Psig6Interop
                 }
                 else
                 {
-                    respuesta.CodigoError = 4;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(4);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorExisteDato);
                     return respuesta;
                 }
             }
@@ -2144,8 +2144,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 3;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(3);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponente;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponente);
                 AuditarError("UpdatePermisoTodos", "UpdatePermisoTodos", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
             }
@@ -2202,8 +2202,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 3;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(3);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponente;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponente);
                 AuditarError("RemovePermisoTodos", "RemovePermisoTodos", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
             }
@@ -2255,8 +2255,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 3;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(3);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponente;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponente);
                 AuditarError("AddPermisos", "AddPermisos", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
             }
@@ -2342,8 +2342,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 10;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(10);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoManejarMsgGen;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoManejarMsgGen);
                 AuditarError("MensajeGeneradoPsig", "GenerarMensaje", ex.Message, UtilesGral.GetWholeMessage(ex));
                 return respuesta;
             }
@@ -2365,8 +2365,8 @@ namespace Psig6Interop
                     unComponenteMGP.EncolarMensaje(ParamXml, ListaErrores, this.mIdUsuario);
                     if (ListaErrores.Count > 0)
                     {
-                        respuesta.CodigoError = 12;
-                        respuesta.Descripcion = CtesRespuestasDadas.GetDescription(12);
+                        respuesta.CodigoError = CtesRespuestasDadas.ErrorFormatoXmlMensaje;
+                        respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorFormatoXmlMensaje);
                         string mesajeDeValidacion = null;
                         foreach (Tuple<string, Exception> unError in ListaErrores)
                         {
@@ -2413,8 +2413,8 @@ namespace Psig6Interop
             }
             catch (Exception e)
             {
-                respuesta.CodigoError = 11;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(11);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCargandoXmlMensaje;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCargandoXmlMensaje);
                 AuditarError("MensajeGeneradoPsig", "GenerarMensaje", respuesta.Descripcion, e.GetWholeMessage() + System.Environment.NewLine + "Xml Enviado" + System.Environment.NewLine + pParamXml);
                 return respuesta;
             }
@@ -2440,8 +2440,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 19;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(19);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteInstalacion;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteInstalacion);
                 AuditarError("Instalacion", "GuardarXML", ex.Message, UtilesGral.GetWholeMessage(ex) + " MConnectionStringSistema: " + this.mConnectionStringSistema + " pXmlParsys: " + pXmlParsys);
                 return respuesta;
             }
@@ -2453,8 +2453,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 20;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(20);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteParametroGlobalEmpresaUsuario;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteParametroGlobalEmpresaUsuario);
                 AuditarError("ParametroGlobalEmpresaUsuario", "GuardarXML", ex.Message, UtilesGral.GetWholeMessage(ex) + " MConnectionStringSistema: " + this.mConnectionStringSistema + " pXmlParsys: " + pXmlParsys);
                 return respuesta;
             }
@@ -2466,8 +2466,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 21;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(21);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteParametroGlobal;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteParametroGlobal);
                 AuditarError("ParametroGlobal", "GuardarXML", ex.Message, UtilesGral.GetWholeMessage(ex) + " MConnectionStringSistema: " + this.mConnectionStringSistema + " pXmlParsys: " + pXmlParsys);
                 return respuesta;
             }
@@ -2506,7 +2506,7 @@ namespace Psig6Interop
             respuesta.Descripcion = CtesRespuestasDadas.GetDescription(0);
 
             // de forma temporal le seteo el usuario super Admin para poder escribir en la tabla Traza.
-            long idUsuarioTraza = mIdUsuario == -1 ? 1 : mIdUsuario;
+            long idUsuarioTraza = mIdUsuario == -1 ? ComponenteUsuario.IdUsuarioSystem : mIdUsuario;
 
             ComponenteInstalacion unComponenteInstalacion;
             ComponenteParametroGlobalEmpresaUsuario unComponenteParametroGlobalEmpresaUsuario;
@@ -2522,8 +2522,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 19;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(19);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteInstalacion;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteInstalacion);
                 AuditarError("Instalacion", "UpdateXML", ex.Message, UtilesGral.GetWholeMessage(ex) + " MConnectionStringSistema: " + this.mConnectionStringSistema + " pXmlParsys: " + pXmlParsys);
                 return respuesta;
             }
@@ -2537,8 +2537,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 20;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(20);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteParametroGlobalEmpresaUsuario;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteParametroGlobalEmpresaUsuario);
                 AuditarError("ParametroGlobalEmpresaUsuario", "UpdateXML", ex.Message, UtilesGral.GetWholeMessage(ex) + " MConnectionStringSistema: " + this.mConnectionStringSistema + " pXmlParsys: " + pXmlParsys);
                 return respuesta;
             }
@@ -2552,8 +2552,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 21;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(21);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteParametroGlobal;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteParametroGlobal);
                 AuditarError("ParametroGlobal", "UpdateXML", ex.Message, UtilesGral.GetWholeMessage(ex) + " MConnectionStringSistema: " + this.mConnectionStringSistema + " pXmlParsys: " + pXmlParsys);
                 return respuesta;
             }
@@ -2596,8 +2596,8 @@ namespace Psig6Interop
                 else
                 {
                     respuesta.Valor = null;
-                    respuesta.CodigoError = 6;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(6);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorNOExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNOExisteDato);
                 }
             }
             catch (Exception e)
@@ -2627,8 +2627,8 @@ namespace Psig6Interop
                 }
                 if (respuesta.TuplaValores.Count == 0)
                 {
-                    respuesta.CodigoError = 6;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(6);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorNOExisteDato;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNOExisteDato);
                 }
             }
             catch (Exception e)
@@ -2656,12 +2656,12 @@ namespace Psig6Interop
                         respuesta.IdSesion = unComponenteSesion.GetIdSesionParaActualizador(pIp);
                     }
                 }
-                this.mIdUsuario = 1;
+                this.mIdUsuario = ComponenteUsuario.IdUsuarioSystem;
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 15;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(15);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorObteniendoIdSesion;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorObteniendoIdSesion);
                 AuditarError("Sesion", "GetIdSesionParaActualizador", respuesta.Descripcion, ex.GetWholeMessage());
             }
             return respuesta;
@@ -2676,8 +2676,8 @@ namespace Psig6Interop
             {
                 if (this.mComponenteActualizador != null)
                 {
-                    respuesta.CodigoError = 16;
-                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(16);
+                    respuesta.CodigoError = CtesRespuestasDadas.ErrorComponenteActualizadorExiste;
+                    respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorComponenteActualizadorExiste);
                     AuditarError("Actualizador", "CrearComponenteActualizador", respuesta.Descripcion, respuesta.Descripcion);
                     return respuesta;
                 }
@@ -2688,8 +2688,8 @@ namespace Psig6Interop
             }
             catch (Exception ex)
             {
-                respuesta.CodigoError = 17;
-                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(17);
+                respuesta.CodigoError = CtesRespuestasDadas.ErrorCreandoComponenteActualizador;
+                respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorCreandoComponenteActualizador);
                 AuditarError("Actualizador", "CrearComponenteActualizador", respuesta.Descripcion, ex.GetWholeMessage());
                 return respuesta;
             }
@@ -2894,18 +2894,18 @@ namespace Psig6Interop
         #region Auditar
         private void AuditarError(string pEntidadBase, string pProceso, string pMensaje, string pMensajeInterno, long? pIdEmpresa = null)
         {
-            UtilesAudit.Utiles.AuditarError(pEntidadBase, pProceso, pMensaje, pMensajeInterno, pIdEmpresa, this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, this.mIdSesion, this.mIdUsuario, this.mNivelLogBD, this.mTerminalPsig, MsjErrorPermisos.GetDescription("PerErr3000000001"), "PerErr3000000001", "ManejadorPermisos");
+            UtilesAudit.Utiles.AuditarError(pEntidadBase, pProceso, pMensaje, pMensajeInterno, pIdEmpresa, this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, this.mIdSesion, this.mIdUsuario, this.mNivelLogBD, this.mTerminalPsig, MsjErrorPermisos.GetDescription(MsjErrorPermisos.ErrorNoControlado), MsjErrorPermisos.ErrorNoControlado, "ManejadorPermisos");
         }
 
         private void AuditarErrorAutenticacion(string pEntidadBase, string pProceso, string pMensaje, string pMensajeInterno, long? pIdEmpresa, long pIdUsuario)
         {
-            if (pMensaje == "Usuario y/o contraseña incorrecta")
+            if (pMensaje == MsjErrorPermisos.UsuarioPasswordIncorrecto)
             {
-                UtilesAudit.Utiles.AuditarError(pEntidadBase, pProceso, pMensaje, pMensajeInterno, pIdEmpresa, this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, this.mIdSesion, pIdUsuario, this.mNivelLogBD, this.mTerminalPsig, MsjErrorPermisos.GetDescription("Usuario y/o contraseña incorrecta"), "Usuario y/o contraseña incorrecta", "ManejadorPermisos");
+                UtilesAudit.Utiles.AuditarError(pEntidadBase, pProceso, pMensaje, pMensajeInterno, pIdEmpresa, this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, this.mIdSesion, pIdUsuario, this.mNivelLogBD, this.mTerminalPsig, MsjErrorPermisos.GetDescription(MsjErrorPermisos.UsuarioPasswordIncorrecto), MsjErrorPermisos.UsuarioPasswordIncorrecto, "ManejadorPermisos");
             }
             else
             {
-                UtilesAudit.Utiles.AuditarError(pEntidadBase, pProceso, pMensaje, pMensajeInterno, pIdEmpresa, this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, this.mIdSesion, this.mIdUsuario, this.mNivelLogBD, this.mTerminalPsig, MsjErrorPermisos.GetDescription("PerErr3000000001"), "PerErr3000000001", "ManejadorPermisos");
+                UtilesAudit.Utiles.AuditarError(pEntidadBase, pProceso, pMensaje, pMensajeInterno, pIdEmpresa, this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, this.mIdSesion, this.mIdUsuario, this.mNivelLogBD, this.mTerminalPsig, MsjErrorPermisos.GetDescription(MsjErrorPermisos.ErrorNoControlado), MsjErrorPermisos.ErrorNoControlado, "ManejadorPermisos");
             }
         }
         #endregion Auditar
