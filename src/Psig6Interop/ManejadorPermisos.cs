@@ -332,7 +332,7 @@ namespace Psig6Interop
                 {
                     if (ComponenteUsuario.SoyUsuarioSystem(usuario) == false)
                     {
-                        List<Empresa> listaEmpresas = this.mComponenteUsuario.UsuarioGetEmpresas(usuario.IdUsuario).ToList<Empresa>();
+                        List<Empresa> listaEmpresas = this.mComponenteUsuario.UsuarioGetEmpresas(usuario.IdUsuario).ToList();
                         if (listaEmpresas.Count > 0)
                         {
                             empresaPrincipalDelUsuario = listaEmpresas.First();
@@ -858,10 +858,10 @@ namespace Psig6Interop
                 List<RolEmpresa> ListaRoles = componenteRolEmpresa.RolEmpresaGetAll(pCodigo);
                 foreach (RolEmpresa unRolEmpresa in ListaRoles)
                 {
-                    Retorno respuestaRemockPermiso = RemovePermisos("MENU", pCodigo, unRolEmpresa.IdRolEmpresa);
-                    if (respuestaRemockPermiso.CodigoError != 0)
+                    Retorno respuestaRemovePermiso = RemovePermisos("MENU", pCodigo, unRolEmpresa.IdRolEmpresa);
+                    if (respuestaRemovePermiso.CodigoError != 0)
                     {
-                        return respuestaRemockPermiso;
+                        return respuestaRemovePermiso;
                     }
                 }
                 var MenuABorrar = unComponenteMenu.MenuGet(pCodigo, pIdEmpresa);
@@ -1018,10 +1018,10 @@ namespace Psig6Interop
                 List<RolEmpresa> ListaRoles = componenteRolEmpresa.RolEmpresaGetAll(pCodigo);
                 foreach (RolEmpresa unRolEmpresa in ListaRoles)
                 {
-                    Retorno respuestaRemockPermiso = RemovePermisos("PADNOM", pCodigo, unRolEmpresa.IdRolEmpresa);
-                    if (respuestaRemockPermiso.CodigoError != 0)
+                    Retorno respuestaRemovePermiso = RemovePermisos("PADNOM", pCodigo, unRolEmpresa.IdRolEmpresa);
+                    if (respuestaRemovePermiso.CodigoError != 0)
                     {
-                        return respuestaRemockPermiso;
+                        return respuestaRemovePermiso;
                     }
                 }
                 var PadnomABorrar = unComponentePadnom.PadnomGet(pCodigo, pIdEmpresa);
@@ -1139,7 +1139,7 @@ namespace Psig6Interop
             {
                 List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
                 SevenDatos.Defscom unDefscom = null;
-                var AccionSistemaEncontrada = unComponenteAccionSistema.AccionSistemaGetAccionPsig(pAccionPsig).FirstOrDefault<AccionSistema>();
+                var AccionSistemaEncontrada = unComponenteAccionSistema.AccionSistemaGetAccionPsig(pAccionPsig).FirstOrDefault();
                 if (AccionSistemaEncontrada != null)
                 {
                     if (unComponenteDefsCom.DefsComGet(AccionSistemaEncontrada.IdAccionSistema, pCodigo) == null)
@@ -1274,23 +1274,23 @@ namespace Psig6Interop
             respuesta.Descripcion = CtesRespuestasDadas.GetDescription(0);
             try
             {
-                UtilAmbienteDeEjecucion.FuncionesAuxiliares unManejadorLog = new UtilAmbienteDeEjecucion.FuncionesAuxiliares();
+                UtilAmbienteDeEjecucion.FuncionesAuxiliares unasFuncionesAuxiliares = new UtilAmbienteDeEjecucion.FuncionesAuxiliares();
                 ComponenteEmpresa unComponenteEmpresa = new ComponenteEmpresa(this.mConnectionStringSistema);
                 SevenDatos.Empresa unaEmpresa = unComponenteEmpresa.EmpresaGet(pIdEmpresa);
                 string IPString = UtilesGral.GetIPString();
-                PsigInterfaces.AmbienteDeEjecucion unambiente = unManejadorLog.GetAmbienteDeEjecucion(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, this.mIdSesion, this.mIdUsuario, unaEmpresa, "Psig6Interoperabilidad", "ManejadorPermisos", null, this.mNivelLogBD, true, true, "Psig6Interoperabilidad", "Psig6Interoperabilidad", IPString);
-                PsigInterfaces.IManejadorCondiciones unIManejadorDeCondiciones = (PsigInterfaces.IManejadorCondiciones)EntidadesBases.FactoryManejadores.GetManejador(unambiente, UtilesGral.GetManejadorClass("ManejadorCondiciones"), true);
+                PsigInterfaces.AmbienteDeEjecucion unAmbiente = unasFuncionesAuxiliares.GetAmbienteDeEjecucion(this.mConnectionStringSistema, this.mFullClassNameLockMotorSistema, this.mIdSesion, this.mIdUsuario, unaEmpresa, "Psig6Interoperabilidad", "ManejadorPermisos", null, this.mNivelLogBD, true, true, "Psig6Interoperabilidad", "Psig6Interoperabilidad", IPString);
+                PsigInterfaces.IManejadorCondiciones unIManejadorDeCondiciones = (PsigInterfaces.IManejadorCondiciones)EntidadesBases.FactoryManejadores.GetManejador(unAmbiente, UtilesGral.GetManejadorClass("ManejadorCondiciones"), true);
                 GenericClases.RetornoNegocio laRespuestaNegocio = null;
                 PSIGDatos.condicion unaCondicionPsig = null;
                 switch (Operacion)
                 {
                     case "Alta":
-                        unaCondicionPsig = new CondicionesLib.Utils(unambiente).GetCondicion7FromCondicion6(CodigoCondicion);
+                        unaCondicionPsig = new CondicionesLib.Utils(unAmbiente).GetCondicion7FromCondicion6(CodigoCondicion);
                         laRespuestaNegocio = unIManejadorDeCondiciones.CreateCondicion(pIdEmpresa, unaCondicionPsig);
                         break;
 
                     case "Modificar":
-                        unaCondicionPsig = new CondicionesLib.Utils(unambiente).GetCondicion7FromCondicion6(CodigoCondicion);
+                        unaCondicionPsig = new CondicionesLib.Utils(unAmbiente).GetCondicion7FromCondicion6(CodigoCondicion);
                         laRespuestaNegocio = unIManejadorDeCondiciones.UpdateCondicion(pIdEmpresa, unaCondicionPsig);
                         break;
 
@@ -1361,7 +1361,7 @@ namespace Psig6Interop
             }
             try
             {
-                var AccionSistemaEncontrada = unComponenteAccionSistema.AccionSistemaGetAccionPsig(pPsigLinsCom.Accion).FirstOrDefault<AccionSistema>();
+                var AccionSistemaEncontrada = unComponenteAccionSistema.AccionSistemaGetAccionPsig(pPsigLinsCom.Accion).FirstOrDefault();
                 if (AccionSistemaEncontrada != null)
                 {
                     respuesta.CodigoError = CtesRespuestasDadas.ErrorExisteDato;
@@ -1439,7 +1439,7 @@ namespace Psig6Interop
             }
             try
             {
-                var AccionSistemaABorrar = unComponenteAccionSistema.AccionSistemaGetAccionPsig(pCodigo).FirstOrDefault<AccionSistema>();
+                var AccionSistemaABorrar = unComponenteAccionSistema.AccionSistemaGetAccionPsig(pCodigo).FirstOrDefault();
                 if (AccionSistemaABorrar != null)
                 {
                     List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
@@ -1924,16 +1924,16 @@ namespace Psig6Interop
                     List<AccionEntidadRolEmpresa> ListaAccionesSobreDatos = new List<AccionEntidadRolEmpresa>();
                     foreach (AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in unaListaAccionEntidadXRol)
                     {
-                        SevenDatos.AccionEntidadRolEmpresa usobrarpermiso = new AccionEntidadRolEmpresa();
-                        usobrarpermiso.IdAccionEntidad = unaAccionEntidadRolEmpresa.IdAccionEntidad;
-                        usobrarpermiso.IdAccionEntidadRolEmpresa = unaAccionEntidadRolEmpresa.IdAccionEntidadRolEmpresa;
-                        usobrarpermiso.IdRolEmpresa = unaAccionEntidadRolEmpresa.IdRolEmpresa;
-                        usobrarpermiso.AccionEntidadRolEmpresaDato.Add(new AccionEntidadRolEmpresaDato()
+                        SevenDatos.AccionEntidadRolEmpresa unaAccionSobreDato = new AccionEntidadRolEmpresa();
+                        unaAccionSobreDato.IdAccionEntidad = unaAccionEntidadRolEmpresa.IdAccionEntidad;
+                        unaAccionSobreDato.IdAccionEntidadRolEmpresa = unaAccionEntidadRolEmpresa.IdAccionEntidadRolEmpresa;
+                        unaAccionSobreDato.IdRolEmpresa = unaAccionEntidadRolEmpresa.IdRolEmpresa;
+                        unaAccionSobreDato.AccionEntidadRolEmpresaDato.Add(new AccionEntidadRolEmpresaDato()
                         {
                             IdAccionEntidadRolEmpresa = unaAccionEntidadRolEmpresa.IdAccionEntidadRolEmpresa,
                             Valor = pDato
                         });
-                        ListaAccionesSobreDatos.Add(usobrarpermiso);
+                        ListaAccionesSobreDatos.Add(unaAccionSobreDato);
                     }
                     List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
                     unComponenteAccionEntidadRolEmpresa.EliminarDatoEnAccionEntidadRolEmpresa(ListaAccionesSobreDatos, ListaErrores);
@@ -2003,20 +2003,20 @@ namespace Psig6Interop
                     List<AccionesSobreDatos> ListaAccionesSobreDatos = new List<AccionesSobreDatos>();
                     foreach (AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in unaListaAccionEntidadXRol)
                     {
-                        AccionesSobreDatos usobrarpermiso = new AccionesSobreDatos();
-                        usobrarpermiso.IdAccionEntidadRolEmpresa = unaAccionEntidadRolEmpresa.IdAccionEntidadRolEmpresa;
+                        AccionesSobreDatos unaAccionSobreDato = new AccionesSobreDatos();
+                        unaAccionSobreDato.IdAccionEntidadRolEmpresa = unaAccionEntidadRolEmpresa.IdAccionEntidadRolEmpresa;
                         var lineaDato = pUnaLineaPermiso.listaPermisoItem.Where(pp => pp.CodigoAccion == unaAccionEntidadRolEmpresa.AccionEntidad.Accion).FirstOrDefault();
                         bool? criterio = null;
                         if (lineaDato != null)
                         {
                             criterio = lineaDato.Criterio;
                         }
-                        usobrarpermiso.ListaDatos.Add(new DatoSeleccionado()
+                        unaAccionSobreDato.ListaDatos.Add(new DatoSeleccionado()
                         {
                             Dato = pDato,
                             IsSelected = criterio
                         });
-                        ListaAccionesSobreDatos.Add(usobrarpermiso);
+                        ListaAccionesSobreDatos.Add(unaAccionSobreDato);
                     }
                     List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
                     unComponenteAccionEntidadRolEmpresa.GuardarCambiosEnAccionEntidadRolEmpresa(unaListaAccionEntidadXRol, ListaAccionesSobreDatos, ListaErrores);
@@ -2086,20 +2086,20 @@ namespace Psig6Interop
                     List<AccionesSobreDatos> ListaAccionesSobreDatos = new List<AccionesSobreDatos>();
                     foreach (AccionEntidadRolEmpresa unaAccionEntidadRolEmpresa in unaListaAccionEntidadXRol)
                     {
-                        AccionesSobreDatos unoAccionSobreDato = new AccionesSobreDatos();
-                        unoAccionSobreDato.IdAccionEntidadRolEmpresa = unaAccionEntidadRolEmpresa.IdAccionEntidadRolEmpresa;
+                        AccionesSobreDatos unaAccionSobreDato = new AccionesSobreDatos();
+                        unaAccionSobreDato.IdAccionEntidadRolEmpresa = unaAccionEntidadRolEmpresa.IdAccionEntidadRolEmpresa;
                         var lineaDato = pUnaLineaPermiso.listaPermisoItem.Where(pp => pp.CodigoAccion == unaAccionEntidadRolEmpresa.AccionEntidad.Accion).FirstOrDefault();
                         bool? criterio = null;
                         if (lineaDato != null)
                         {
                             criterio = lineaDato.Criterio;
                         }
-                        unoAccionSobreDato.ListaDatos.Add(new DatoSeleccionado()
+                        unaAccionSobreDato.ListaDatos.Add(new DatoSeleccionado()
                         {
                             Dato = pDato,
                             IsSelected = criterio
                         });
-                        ListaAccionesSobreDatos.Add(unoAccionSobreDato);
+                        ListaAccionesSobreDatos.Add(unaAccionSobreDato);
                     }
                     List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
                     unComponenteAccionEntidadRolEmpresa.AgregarDatoEnAccionEntidadRolEmpresa(unaListaAccionEntidadXRol, ListaAccionesSobreDatos, ListaErrores);
@@ -2367,17 +2367,17 @@ namespace Psig6Interop
                     {
                         respuesta.CodigoError = CtesRespuestasDadas.ErrorFormatoXmlMensaje;
                         respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorFormatoXmlMensaje);
-                        string mesajeDeValidacion = null;
+                        string mensajeDeValidacion = null;
                         foreach (Tuple<string, Exception> unError in ListaErrores)
                         {
-                            mesajeDeValidacion = mesajeDeValidacion + unError.Item1 + System.Environment.NewLine;
+                            mensajeDeValidacion = mensajeDeValidacion + unError.Item1 + System.Environment.NewLine;
                             if (unError.Item2 != null)
                             {
                                 respuesta.Descripcion = respuesta.Descripcion + " " + unError.Item2.GetWholeMessage();
                             }
                         }
                         AuditarError("MensajeGeneradoPsig", "GenerarMensaje", respuesta.Descripcion, respuesta.Descripcion, IdEmpresa);
-                        respuesta.Descripcion = mesajeDeValidacion;
+                        respuesta.Descripcion = mensajeDeValidacion;
                     }
                 }
             }
@@ -2723,7 +2723,7 @@ namespace Psig6Interop
             respuesta.Descripcion = CtesRespuestasDadas.GetDescription(0);
             try
             {
-                respuesta.ListaActualizadores = this.mComponenteActualizador.ActualizadorGetAll().ToList<Actualizador>();
+                respuesta.ListaActualizadores = this.mComponenteActualizador.ActualizadorGetAll().ToList();
             }
             catch (Exception ex)
             {
@@ -2761,7 +2761,7 @@ namespace Psig6Interop
             respuesta.Descripcion = CtesRespuestasDadas.GetDescription(0);
             try
             {
-                List<ActualizadorXEmpresa> ListaConActData = (this.mComponenteActualizador.ActualizadorGetEmpresas(pIdActualizador)).ToList<ActualizadorXEmpresa>();
+                List<ActualizadorXEmpresa> ListaConActData = this.mComponenteActualizador.ActualizadorGetEmpresas(pIdActualizador).ToList();
                 respuesta.ListaEmpActu = new System.Collections.Generic.List<EmpresaActualizador>();
                 foreach (ActualizadorXEmpresa unActData in ListaConActData)
                 {
@@ -2915,7 +2915,7 @@ namespace Psig6Interop
         /// Llama al metodo Create entidades generico
         /// </summary>
         /// <returns>Retorno con el resultado de la operacion</returns>
-        private Retorno InsertUpdateDeleteEntidad(string pNombreEntidad, List<PkEntidad> pListaPkEntidad, List<ModificacionesCamposEntidades> pListaCamposValores, string pPrograma, string pProceso, long pIdEmpresa, bool pAuditaEnSistema, bool pAlta, bool pModificiacion)
+        private Retorno InsertUpdateDeleteEntidad(string pNombreEntidad, List<PkEntidad> pListaPkEntidad, List<ModificacionesCamposEntidades> pListaCamposValores, string pPrograma, string pProceso, long pIdEmpresa, bool pAuditaEnSistema, bool pAlta, bool pModificacion)
         {
             Retorno respuesta = new Retorno();
             respuesta.CodigoError = 0;
@@ -2925,7 +2925,7 @@ namespace Psig6Interop
                 var unaTraza = Utiles.ArmarTraza(mIdUsuario, (int)NivelDebug.Sin_Traza, CtesRespuestasDadas.GetDescription(0), pProceso, pProceso, "", mTerminalPsig, mIdProceso, mConnectionStringSistema, pIdEmpresa);
                 NotificacionEntidadNoWeb unaNotificacion = new NotificacionEntidadNoWeb(this.GetInstanciaTracer(), unaTraza);
                 List<ModificacionesEntidades> diccionario = new List<ModificacionesEntidades>();
-                AfterInsertUpdateDelete(pNombreEntidad, pListaPkEntidad, pListaCamposValores, diccionario, pPrograma, this.mIdUsuario, unaNotificacion, pAuditaEnSistema, pAlta, pModificiacion);
+                AfterInsertUpdateDelete(pNombreEntidad, pListaPkEntidad, pListaCamposValores, diccionario, pPrograma, this.mIdUsuario, unaNotificacion, pAuditaEnSistema, pAlta, pModificacion);
             }
             catch (Exception ex)
             {
@@ -2940,7 +2940,7 @@ namespace Psig6Interop
         /// <summary>
         /// Acciones despues de ejecutar una operacion
         /// </summary>
-        private void AfterInsertUpdateDelete(String pNombreEntidad, List<PkEntidad> pListaPkEntidad, List<ModificacionesCamposEntidades> pListaCamposValores, List<ModificacionesEntidades> pDiccionario, string pPrograma, long pIdUsuario, INotificacionEntidad pNotificacion, bool pAuditaEnSistema, bool pAlta, bool pModificiacion)
+        private void AfterInsertUpdateDelete(String pNombreEntidad, List<PkEntidad> pListaPkEntidad, List<ModificacionesCamposEntidades> pListaCamposValores, List<ModificacionesEntidades> pDiccionario, string pPrograma, long pIdUsuario, INotificacionEntidad pNotificacion, bool pAuditaEnSistema, bool pAlta, bool pModificacion)
         {
             this.CargarDatosEntidadADiccionario(pNombreEntidad, pListaPkEntidad, pListaCamposValores, pDiccionario, pPrograma, pIdUsuario);//Agrega los datos al diccionario para enviar a las notificaciones
             foreach (ModificacionesEntidades unaModificacion in pDiccionario)//Llama a notificacion
@@ -2949,7 +2949,7 @@ namespace Psig6Interop
                 {
                     pNotificacion.AfterInsert(unaModificacion, null, null, pAuditaEnSistema);
                 }
-                else if (pModificiacion)
+                else if (pModificacion)
                 {
                     pNotificacion.AfterUpdate(unaModificacion, null, null, pAuditaEnSistema);
                 }
