@@ -1217,13 +1217,13 @@ namespace Psig6Interop
             }
             try
             {
-                List<Defscom> LaDefscom = unComponenteDefsCom.DefsComGet(pCodigo).ToList();
+                List<Defscom> ListaDefscom = unComponenteDefsCom.DefsComGet(pCodigo).ToList();
                 List<Tuple<string, Exception>> ListaErrores = new List<Tuple<string, Exception>>();
-                if (LaDefscom.Count != 0)
+                if (ListaDefscom.Count != 0)
                 {
-                    foreach (Defscom Defscom in LaDefscom)
+                    foreach (Defscom unDefscom in ListaDefscom)
                     {
-                        unComponenteDefsCom.Delete(Defscom, ListaErrores, "Eliminar DefsCom");
+                        unComponenteDefsCom.Delete(unDefscom, ListaErrores, "Eliminar DefsCom");
                         if (UtilesGral.ExistenErroresDeValidacion(ListaErrores))
                         {
                             respuesta.CodigoError = 1;
@@ -1541,7 +1541,7 @@ namespace Psig6Interop
         }
         #endregion ParametroGlobalEmpresaUsuario
 
-        #region Par
+        #region Permisos
         public RetornoGetAcciones GetAcciones(string pEntidad)
         {
             RetornoGetAcciones respuesta = new RetornoGetAcciones();
@@ -1801,11 +1801,11 @@ namespace Psig6Interop
             }
             if (!ExisteRelacionRolEntidad(pIdRolEmpresa, unaEntidad.IdEntidad))
             {
-                Retorno respuestaErrorEntidadNull = new Retorno();
-                respuestaErrorEntidadNull.CodigoError = CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol;
-                respuestaErrorEntidadNull.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol);
-                AuditarError("RemovePermisos", "RemovePermisos", respuestaErrorEntidadNull.Descripcion, respuestaErrorEntidadNull.Descripcion);
-                return respuestaErrorEntidadNull;
+                Retorno Respuesta = new Retorno();
+                Respuesta.CodigoError = CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol;
+                Respuesta.Descripcion = CtesRespuestasDadas.GetDescription(CtesRespuestasDadas.ErrorNoExisteRelacionEntidadRol);
+                AuditarError("RemovePermisos", "RemovePermisos", Respuesta.Descripcion, Respuesta.Descripcion);
+                return Respuesta;
             }
             return RemovePermisoEnAccionesDelRol(unaEntidad.IdEntidad, pDato, pIdRolEmpresa);
         }
@@ -2318,7 +2318,7 @@ namespace Psig6Interop
                 unComponenteAccionEntidadRolEmpresa.Dispose();
             }
         }
-        #endregion Par
+        #endregion Permisos
 
         #region Notificacion MQL
         private ITracerNoWeb GetInstanciaTracer()
